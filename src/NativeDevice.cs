@@ -422,6 +422,8 @@ namespace lantavex
             // the event buffer.
             if(ev < 0)
                 return 0;           
+            // The next run without "nsr" starts at the NSR the driver returned.
+            dev.currentNSR = ev;
             
             dev.ptr = Marshal.StringToHGlobalAnsi(offs.ToString());
             int ptr = NativeDevice.ConvertToInt32(dev.ptr);

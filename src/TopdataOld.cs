@@ -30,12 +30,13 @@ namespace lantavex
 		public Sdk_Inner_Rep.InnerRepSdk open()
 		{
 			Sdk_Inner_Rep.InnerRepSdk rep = new Sdk_Inner_Rep.InnerRepSdk();
-			// 54999 is only the value shown in the log: TryParse sets port_ to 0 when it fails, so
-			// 0 is what DefinePortaComunicacao receives.
+			// 54999 is the default DefinePortaComunicacao receives when porta is not a number.
 			int port_ = 54999;
 
-			if (!Int32.TryParse(port, out port_)) {
+			if (!Int32.TryParse(port, out int porta)) {
 				verboseERROR("Falha ao tentar definir porta: " + port + " (default: " + port_ + ")");
+			} else {
+				port_ = porta;
 			}
 
 			rep.DefineModeloRede(1);
@@ -271,7 +272,9 @@ namespace lantavex
 
         public override int SendUsers(JArray users, JArray results)
         {
-            return 1;
+            int count = 0;
+            Utils.jsonIter(users, sendUsersIter, new object[] { this, results, open() }, ref count);
+            return count;
         }
 
 		public override JArray GetUsers()
