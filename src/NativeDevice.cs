@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Collections.Generic;
+using org.json.simple;
 
 namespace lantavex
 {
@@ -15,7 +16,7 @@ namespace lantavex
     /// it. GetDevice reflects on "lantavex." plus that first entry, so renaming a driver class
     /// requires updating its row.
     /// </summary>
-    public abstract class NativeDevice : Log
+    public abstract class NativeDevice : Log, com.zaldera.lantavex.Device
     {
         protected JObject config = null;
         protected int currentNSR = 0;
@@ -408,6 +409,23 @@ namespace lantavex
             }
 
             JArray offs = new JArray();
+            int ev = collect(dev, jconfig, offs);
+            // Only a negative driver result counts as failure; 0 and positive results both return
+            // the event buffer.
+            if(ev < 0)
+                return 0;           
+            
+            dev.ptr = Marshal.StringToHGlobalAnsi(offs.ToString());
+            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
+
+            return ptr;
+        }
+
+        /// <summary>
+        /// Reads the events from the NSR the config gives, and keeps the NSR the driver returns
+        /// for the next run.
+        /// </summary>
+        static int collect(NativeDevice dev, JObject jconfig, JArray offs) {
             // An explicit "nsr" always wins; otherwise a new device starts at 20 and a cached one
             // keeps its last value.
             if(jconfig.ContainsKey("nsr")) {               
@@ -418,17 +436,43 @@ namespace lantavex
             }
 
             int ev = dev.GetEvents(offs);
-            // Only a negative driver result counts as failure; 0 and positive results both return
-            // the event buffer.
-            if(ev < 0)
-                return 0;           
-            // The next run without "nsr" starts at the NSR the driver returned.
-            dev.currentNSR = ev;
-            
-            dev.ptr = Marshal.StringToHGlobalAnsi(offs.ToString());
-            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
+            if(ev >= 0)
+                dev.currentNSR = ev;
+            return ev;
+        }
 
-            return ptr;
+        // com.zaldera.lantavex.Device, as CSManager calls it: each hands on to the driver's own.
+        public java.util.Date getTime() {
+            DateTime d = GetTime();
+            // MinValue from a driver marks a failed read, as in IfaceGetTime.
+            if(d == DateTime.MinValue)
+                return null;
+            return new java.util.Date(new DateTimeOffset(d).ToUnixTimeMilliseconds());
+        }
+
+        public void getInfo(JSONObject info) {
+            GetInfo(info);
+        }
+
+        public int getEvents(JSONArray offs) {
+            return collect(this, config, offs);
+        }
+
+        public int sendUsers(JSONArray users, JSONArray results) {
+            return SendUsers(users, results);
+        }
+
+        public JSONArray getUsers() {
+            JArray users = GetUsers();
+            return users == null ? null : new JSONArray(users);
+        }
+
+        public int sendBio(JSONArray users, JSONArray results) {
+            return SendBio(users, results);
+        }
+
+        public int getBio(JSONArray users) {
+            return GetBio(users);
         }
 
         /// <summary>

@@ -25,6 +25,18 @@ namespace lantavex
             }     
             return _index;
         }
-        
+
+        /// <summary>
+        /// The driver NativeDevice.GetDevice picks for these pars; null for an unknown model.
+        /// </summary>
+        public static com.zaldera.lantavex.Device getDevice(org.json.simple.JSONObject pars)
+        {
+            return NativeDevice.GetDevice(pars);
+        }
+
+        public static string getLogFilename(string name)
+        {
+            return name + ".log";
+        }
     }
 }
