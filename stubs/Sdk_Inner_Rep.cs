@@ -21,7 +21,7 @@ namespace Sdk_Inner_Rep
 		protected string ip = "";
 		protected int porta = 0;
 		int nsr = 0;
-		List<JObject> lista = new List<JObject>();
+		protected List<JObject> lista = new List<JObject>();
 		List<string> exclusao = new List<string>();
 		List<string> listaBio = new List<string>();
 		List<JObject> resultados = new List<JObject>();
@@ -147,16 +147,6 @@ namespace Sdk_Inner_Rep
 			}
 			Gravar(memoria);
 			return 0;
-		}
-
-		protected int Fila()
-		{
-			return EnviarEmpregados(lista);
-		}
-
-		protected int Ultimo()
-		{
-			return EnviarEmpregados(new JObject[] { lista.Last() });
 		}
 
 		public int InicializarListaEmpregados()
@@ -386,7 +376,7 @@ namespace Sdk_Inner_Rep
 
 		public int EnviarListaIndividualEmpregados()
 		{
-			return Fila();
+			return EnviarEmpregados(lista);
 		}
 	}
 
@@ -469,7 +459,7 @@ namespace Sdk_Inner_Rep
 			bool teclado, string senha, bool usarBiometria)
 		{
 			int ret = Incluir(nome, pis, cracha);
-			return ret == 0 ? Ultimo() : ret;
+			return ret == 0 ? EnviarEmpregados(new JObject[] { lista.Last() }) : ret;
 		}
 	}
 }
