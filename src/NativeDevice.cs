@@ -76,9 +76,10 @@ namespace lantavex
                 for(int i = 1; i< m.Length; i++)
                 buff += (m[i]+"|");
              }
-             // The returned int holds only the low 32 bits of the pointer; GetPtr falls back to
-             // ptrmodels to recover the full address.
-             ptrmodels = Marshal.StringToHGlobalAnsi(buff);
+             // The buffer is made on the first call and kept. The returned int holds only the low
+             // 32 bits of the pointer; GetPtr falls back to ptrmodels to recover the full address.
+             if(ptrmodels == IntPtr.Zero)
+                ptrmodels = Marshal.StringToHGlobalAnsi(buff);
             int ptr = NativeDevice.ConvertToInt32(ptrmodels);
             return ptr;
         }
@@ -162,9 +163,9 @@ namespace lantavex
                         dev = (NativeDevice)Activator.CreateInstance(type, jconfig);
                         
                         lock(devs) {
-                            // Two threads creating the same nro at once would both reach Add, and
-                            // the second would throw on the duplicate key.
-                            devs.Add(nro, dev);
+                            // Two threads creating the same nro at once both get the one added first.
+                            if(!devs.TryAdd(nro, dev))
+                                dev = devs[nro];
                         }
                         return dev;
                     }
@@ -423,7 +424,7 @@ namespace lantavex
 
         /// <summary>
         /// Reads the events from the NSR the config gives, and keeps the NSR the driver returns
-        /// for the next run.
+        /// for the next run; after a failed read (0) the next run starts here again.
         /// </summary>
         static int collect(NativeDevice dev, JObject jconfig, JArray offs) {
             // An explicit "nsr" always wins; otherwise a new device starts at 20 and a cached one
@@ -436,7 +437,7 @@ namespace lantavex
             }
 
             int ev = dev.GetEvents(offs);
-            if(ev >= 0)
+            if(ev > 0)
                 dev.currentNSR = ev;
             return ev;
         }
@@ -536,7 +537,9 @@ namespace lantavex
             } else {
                 ret = (int)method.Invoke(null, new object[]{jconfig.ToString()});
             }
-			Console.WriteLine(ret);
+			// A reply buffer is printed as its JSON; codes and times as the number itself.
+			Int64 reply = ret == 0 ? 0 : GetPtr(ret);
+			Console.WriteLine(reply != 0 ? Marshal.PtrToStringAnsi((IntPtr)reply) : ret.ToString());
             if (Log.dllhandle != IntPtr.Zero)
                 NativeLibrary.FreeLibrary(Log.dllhandle);
             Environment.Exit(0);

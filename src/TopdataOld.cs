@@ -78,6 +78,7 @@ namespace lantavex
 				//=================================================================
 				if (retorno != 0) {
 					verboseWARN(retorno + " Erro ao tentar recuperar nsr.");
+					innerRep.FinalizaLeitura();
 					return -1;
 				}
 
@@ -137,6 +138,9 @@ namespace lantavex
 					}
 
 					offs.Add(obj);
+				} else {
+					// The record was not read, so the next run asks for it again.
+					break;
 				}
 
 				if (statusColeta == 3) {

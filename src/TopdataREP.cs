@@ -403,6 +403,7 @@ namespace lantavex
 					//=================================================================
 					if (ret != Result.OK) {
 						verboseERROR("Falha ao solicitar NSR: " + nsr);
+						innerRep.FinalizarLeitura();
 						return -3;
 					}
 
@@ -452,6 +453,8 @@ namespace lantavex
 
 					if (line == "" || line == null) {
 						verboseERROR("Linha vazia");
+						// The record was not read, so the next run asks for it again.
+						nsr--;
 						break;
 					}
 

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -145,6 +148,31 @@ public class IfaceTests
 	}
 
 	[Fact]
+	public void GetEventsAfterAFailedReadStartsAgain()
+	{
+		string cfg = With(With(PLUS, "nro", 110), "porta", "4110");
+		// A line too short to decode fails the read; the driver returns 0.
+		Memory("4110", "{\"afd\":[\"" + PUNCH1 + "\",\"0000000023\"]}");
+		NativeDevice.IfaceGetEvents(With(cfg, "nsr", 1));
+		Memory("4110", "{\"afd\":[\"" + PUNCH1 + "\",\"" + PUNCH2 + "\"]}");
+		Assert.Equal(new[] { 1, 2 }, JArray.Parse(Reply(NativeDevice.IfaceGetEvents(cfg))).Select(e => (int)e["nsr"]));
+	}
+
+	[Fact]
+	public async Task NewDeviceFromManyThreadsAtOnce()
+	{
+		// Each round asks for a device not yet cached from eight threads released together.
+		for (int nro = 120; nro < 150; nro++) {
+			string cfg = With(DUMMY, "nro", nro);
+			Barrier start = new Barrier(8);
+			await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Factory.StartNew(() => {
+				start.SignalAndWait();
+				NativeDevice.IfaceGetInfo(cfg);
+			}, TaskCreationOptions.LongRunning)));
+		}
+	}
+
+	[Fact]
 	public void GetUsers()
 	{
 		Assert.Equal("12312311151515", (string)JArray.Parse(Reply(NativeDevice.IfaceGetUsers(DUMMY)))[0]["pis"]);
@@ -230,6 +258,20 @@ public class IfaceTests
 	{
 		string models = Reply(NativeDevice.IfaceGetModels("{}"));
 		Assert.Equal("printpoint2|printpoint3|smart|miniprint|InnerREPPlus|topdata|InnerREP|dummy|dotnet|", models);
+	}
+
+	[Fact]
+	public void CommandLinePrintsTheReply()
+	{
+		string bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("solrono.Net", "bin"));
+		ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+		foreach (string a in new[] { Path.Combine(bin, "solrono.Net.dll"), "GetInfo", "-", "modelo", "dummy", "nro", "1", "ip", "127.0.0.1", "porta", "1" }) {
+			info.ArgumentList.Add(a);
+		}
+		Process p = Process.Start(info);
+		string printed = p.StandardOutput.ReadToEnd();
+		p.WaitForExit();
+		Assert.Equal("1", (string)JObject.Parse(printed)["teste"]);
 	}
 
 	[Fact]
