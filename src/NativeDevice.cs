@@ -538,7 +538,7 @@ namespace lantavex
                 ret = (int)method.Invoke(null, new object[]{jconfig.ToString()});
             }
 			// A reply buffer is printed as its JSON; codes and times as the number itself.
-			Int64 reply = ret == 0 ? 0 : GetPtr(ret);
+			Int64 reply = GetPtr(ret);
 			Console.WriteLine(reply != 0 ? Marshal.PtrToStringAnsi((IntPtr)reply) : ret.ToString());
             if (Log.dllhandle != IntPtr.Zero)
                 NativeLibrary.FreeLibrary(Log.dllhandle);
