@@ -64,7 +64,7 @@ namespace lantavex
 			bool finaliza = false;
 
 			int nsr = currentNSR;
-			int himom = 0, c;
+			int marcacoes = 0, c;
 			int original = nsr;
 
 			//=================================================================
@@ -134,7 +134,7 @@ namespace lantavex
 
 					if (linha[9] == '3') {
 						obj.Add("pis", linha.Substring(22, 12));
-						himom++;
+						marcacoes++;
 					}
 
 					offs.Add(obj);
@@ -219,8 +219,8 @@ namespace lantavex
 			JArray results = (JArray)pars[1];
 			InnerRepSdk innerRep = (InnerRepSdk)pars[2];
 
-			string[] ob = new string[] { "nome", "pis", "cracha" };
-			foreach (string s in ob)
+			string[] obrigatorios = new string[] { "nome", "pis", "cracha" };
+			foreach (string s in obrigatorios)
 			{
 				if (!juser.ContainsKey(s)) {
 					// Any one missing key yields the generic FALTA_PARAMETRO rather than the
@@ -232,7 +232,7 @@ namespace lantavex
 
 			bool biom = false;
 			string pass = "1234";
-			string nome_ = null;
+			string nome_completo = null;
 			string nome = null;
 			string pis  = null;
 			string cracha = null;
@@ -248,18 +248,18 @@ namespace lantavex
 				pass = juser.GetValue("senha").ToString();
 			}
 
-			nome_ = juser.GetValue("nome").ToString();
+			nome_completo = juser.GetValue("nome").ToString();
 
-			if (nome_.Length > 15) {
-				nome = nome_.Substring(0,15);
+			if (nome_completo.Length > 15) {
+				nome = nome_completo.Substring(0,15);
 			} else {
-				nome = nome_;
+				nome = nome_completo;
 			}
 
 			pis = juser.GetValue("pis").ToString();
 			cracha = juser.GetValue("cracha").ToString();
 
-			ret = innerRep.IncluiEmpregadoLista(nome_, pis, cracha, nome,
+			ret = innerRep.IncluiEmpregadoLista(nome_completo, pis, cracha, nome,
 												false, pass, biom);
 
 			if (ret == Result.OK) {

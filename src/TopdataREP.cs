@@ -239,8 +239,8 @@ namespace lantavex
 					continue;
 				}
 
-				string nome_ = user.GetValue("nome").ToString();
-				string nome = nome_;
+				string nome_completo = user.GetValue("nome").ToString();
+				string nome = nome_completo;
 				string pis = user.GetValue("pis").ToString();
 				string cracha = user.GetValue("cracha").ToString();
 				string verif = user.GetValue("verificar_biometria").ToString();
@@ -264,7 +264,7 @@ namespace lantavex
 
 				cnt++;
 				// manda por lista
-				ret = innerRep.IncluirEmpregadosLista(nome_, pis, cracha, cracha, cracha, nome, "1234", usar_bio);
+				ret = innerRep.IncluirEmpregadosLista(nome_completo, pis, cracha, cracha, cracha, nome, "1234", usar_bio);
 
 				if (ret == Result.OK) {
 					AddResult(user, results, Result.OK);
