@@ -14,7 +14,7 @@ namespace lantavex
         /// <summary>
         /// Under Mono the native library is never used for logging.
         /// </summary>
-        static bool use_native_verbose = runningOnMono ? false : true;
+        static bool use_native_verbose = !runningOnMono;
         static VerboseNative verboseC = null;
         // helper methods: invoke function at library, set use_native_verbose always false if fail
         
@@ -161,7 +161,7 @@ namespace lantavex
             }
             // Accepts numbers or numeric strings; anything unparsable falls back to INFO.
             // Out-of-range integers are cast unchecked.
-            String vv = ((object)c.GetValue("verbosity")).ToString();
+            String vv = c.GetValue("verbosity").ToString();
             try {
                 int vi = int.Parse(vv);
                 this.verbosity = (Verbosity)vi;

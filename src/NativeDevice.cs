@@ -58,7 +58,7 @@ namespace lantavex
                 var k = Result.IDs[i]; 
                 key = k;
                 if(juser.ContainsKey(k)) {
-                    return ((object)juser.GetValue(k)).ToString();
+                    return juser.GetValue(k).ToString();
                 }
             }
             return null;
@@ -80,8 +80,7 @@ namespace lantavex
              // 32 bits of the pointer; GetPtr falls back to ptrmodels to recover the full address.
              if(ptrmodels == IntPtr.Zero)
                 ptrmodels = Marshal.StringToHGlobalAnsi(buff);
-            int ptr = NativeDevice.ConvertToInt32(ptrmodels);
-            return ptr;
+            return NativeDevice.ConvertToInt32(ptrmodels);
         }
     
         protected void AddResult(JObject user, JArray res, int err) {
@@ -106,11 +105,7 @@ namespace lantavex
         /// </summary>
         public static int ConvertToInt32(IntPtr ptr)
         {
-            int x;
-            Int64 y = ptr.ToInt64();
-            y = y & 0x00000000FFFFFFFF;
-            x = (int)y;
-            return x;
+            return (int)(ptr.ToInt64() & 0x00000000FFFFFFFF);
         }
 
         /// <summary>
@@ -200,9 +195,8 @@ namespace lantavex
             dev.GetInfo(jconfig);
             
             dev.ptr = Marshal.StringToHGlobalAnsi(jconfig.ToString());
-            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
 
-            return ptr;
+            return NativeDevice.ConvertToInt32(dev.ptr);
         }
 
         public static int IfaceGetTime(string config)
@@ -237,8 +231,7 @@ namespace lantavex
 
             DateTime newDate = d.Subtract(offset);
             
-            int tt= (int)(newDate - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
-            return tt;
+            return (int)(newDate - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds;
         }
 
         public static int IfaceSetTime(string config)
@@ -296,9 +289,8 @@ namespace lantavex
             dev.SendUsers(jusers, jres);
 
             dev.ptr = Marshal.StringToHGlobalAnsi(jres.ToString());
-            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
                 
-            return ptr;
+            return NativeDevice.ConvertToInt32(dev.ptr);
         }
 
         public abstract void GetInfo(JObject config);
@@ -334,9 +326,8 @@ namespace lantavex
                 return 0;
 
             dev.ptr = Marshal.StringToHGlobalAnsi(jusers.ToString());
-            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
 
-            return ptr;
+            return NativeDevice.ConvertToInt32(dev.ptr);
         }
 
         public static int IfaceSendBio(string ctx)
@@ -361,9 +352,8 @@ namespace lantavex
             dev.SendBio(jusers, jres);
 
             dev.ptr = Marshal.StringToHGlobalAnsi(jres.ToString());
-            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
                 
-            return ptr;
+            return NativeDevice.ConvertToInt32(dev.ptr);
         }
 
         public static int IfaceGetBio(string ctx)
@@ -387,9 +377,8 @@ namespace lantavex
 
             // Returns the same users array the driver filled in place.
             dev.ptr = Marshal.StringToHGlobalAnsi(jusers.ToString());
-            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
                 
-            return ptr;
+            return NativeDevice.ConvertToInt32(dev.ptr);
         }
 
         public static int IfaceGetEvents(string config)
@@ -417,9 +406,8 @@ namespace lantavex
                 return 0;           
             
             dev.ptr = Marshal.StringToHGlobalAnsi(offs.ToString());
-            int ptr = NativeDevice.ConvertToInt32(dev.ptr);
 
-            return ptr;
+            return NativeDevice.ConvertToInt32(dev.ptr);
         }
 
         /// <summary>

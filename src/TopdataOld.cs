@@ -188,9 +188,7 @@ namespace lantavex
 
 			string reloginho = innerRep.LeRelogio();
 
-			DateTime ok = DateTime.ParseExact(reloginho, "dd/MM/yy HH:mm:ss", new CultureInfo("pt-BR"));
-
-			return ok;
+			return DateTime.ParseExact(reloginho, "dd/MM/yy HH:mm:ss", new CultureInfo("pt-BR"));
 		}
 
 

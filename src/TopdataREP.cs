@@ -166,7 +166,6 @@ namespace lantavex
 	                         012345678 901234567 890123456 78901234 5678901234
 	                                1          2          3          4          5             */
 
-			string afd = line;
 			string sep, pis, datahora;
 			int nsr = 0;
 			int cod_leitor = 0;
@@ -181,7 +180,7 @@ namespace lantavex
 			sep = line.Substring(9, 1);
 
 			obj.Add("cod_leitor", cod_leitor);
-			obj.Add("afd", afd.Trim());
+			obj.Add("afd", line.Trim());
 			obj.Add("nsr", nsr);
 
 			if (sep == "3") {
@@ -546,9 +545,7 @@ namespace lantavex
 
 			string reloginho = innerRep.LerRelogio();
 
-			DateTime ok = DateTime.ParseExact(reloginho, "dd/MM/yy HH:mm:ss", new CultureInfo("pt-BR"));
-
-			return ok;
+			return DateTime.ParseExact(reloginho, "dd/MM/yy HH:mm:ss", new CultureInfo("pt-BR"));
 		}
 
 
@@ -580,7 +577,7 @@ namespace lantavex
 		/// </summary>
 		public override int SendUsers(JArray users, JArray results)
 		{
-			int _new, _del = 0, cnt = 0;
+			int _new, _del = 0;
 
 			if (users == null) {
 				return 0;
@@ -589,9 +586,7 @@ namespace lantavex
 			_new = insertUsers(users, results);
 			_del = deleteUsers(users, results);
 
-			cnt = _new + _del;
-
-			return cnt;
+			return _new + _del;
 		}
 
 		public override JArray GetUsers()
