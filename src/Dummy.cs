@@ -33,7 +33,7 @@ namespace lantavex {
 		/// </summary>
 		public override int SendUsers(JArray users, JArray results) {
 			for(int i=0;i<users.Count;i++) {				
-				AddResult((JObject)users[i], results, 0);
+				AddResult((JObject)users[i], results, Result.OK);
 			}
 			return 0;
 		}
@@ -57,7 +57,7 @@ namespace lantavex {
 			res.Add("codigo", "1234");
 			res.Add("status", "incluido");
 			res.Add("msg", "Biometria incluido com sucesso");
-			res.Add("cod_error", 0);
+			res.Add("cod_error", Result.OK);
             results.Add(res);
 			return 0;
 		}
