@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Collections.Generic;
 using org.json.simple;
@@ -509,7 +508,7 @@ namespace lantavex
             }
 
             // Prefixes the command, so "GetInfo" calls IfaceGetInfo.
-            string cmd = Regex.Replace(args[0], "^", "Iface");
+            string cmd = "Iface" + args[0];
             MethodInfo method = typeof(NativeDevice).GetMethod(cmd);
             if (method == null)
             {
