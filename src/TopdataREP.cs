@@ -116,9 +116,9 @@ namespace lantavex
 		/// </summary>
 		private int handleEnviarLista(InnerRepPlusSDK innerRep, string operacao, JArray results)
 		{
-			int reti = innerRep.LerQuantidade();
+			int qtd = innerRep.LerQuantidade();
 
-			for (int c = 0; c < reti; c++) {
+			for (int c = 0; c < qtd; c++) {
 				int ret = innerRep.LerResultado(c);
 				string pis = innerRep.LerPis();
 				int stat = innerRep.LerStatus();
@@ -147,7 +147,7 @@ namespace lantavex
 				verboseERROR(msg);
 			}
 
-			return reti;
+			return qtd;
 		}
 
 
